@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
 using System.Linq;
 using Windows.UI;
+using Block = Markdig.Syntax.Block;
 
 namespace CalveVel.WinUI.Controls;
 

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using CalveVel.WinUI.Audio;
 using CalveVel.WinUI.Models;
 
 namespace CalveVel.WinUI.Services;
@@ -50,11 +51,52 @@ public static class LocalSettingsCommands
                 if (size is null) return Reply("Use /help size compact, default or large.");
                 var sized = Copy(current); sized.SizePreset = size;
                 return new LocalCommandResult(true, $"Size saved: {SizeLabel(size)}.", sized);
+            case "audio":
+                return Audio(parts, current);
         }
         return Reply("Unknown command. Type /help to see available commands.");
     }
 
     private static LocalCommandResult Reply(string text) => new(true, text, null);
+
+    private static LocalCommandResult Audio(string[] parts, AppSettingsData current)
+    {
+        var audio = current.Audio;
+        if (parts.Length == 2)
+        {
+            IReadOnlyList<AudioChoice> sources = AudioDevices.Sources(), microphones = AudioDevices.Microphones(), languages = AudioDevices.Languages();
+            return Reply("Call audio\n\n" +
+                $"Source: {ChoiceName(sources, audio.Source)}\nMicrophone: {ChoiceName(microphones, audio.Microphone)}\nLanguage: {ChoiceName(languages, audio.Language)}\n\n" +
+                $"/help audio source N  — {Numbered(sources)}\n/help audio mic N  — {Numbered(microphones)}\n" +
+                $"/help audio language en  — {string.Join(" · ", languages.Select(x => $"{x.Id} {x.Name}"))}");
+        }
+
+        var kind = parts[2].ToLowerInvariant();
+        var choices = kind switch
+        {
+            "source" => AudioDevices.Sources(),
+            "mic" => AudioDevices.Microphones(),
+            "language" => AudioDevices.Languages(),
+            _ => null
+        };
+        if (choices is null || parts.Length != 4)
+            return Reply("Use /help audio source N, /help audio mic N or /help audio language en.");
+        var picked = int.TryParse(parts[3], NumberStyles.None, CultureInfo.InvariantCulture, out var number) && number >= 1 && number <= choices.Count
+            ? choices[number - 1]
+            : choices.FirstOrDefault(x => x.Id.Equals(parts[3], StringComparison.OrdinalIgnoreCase));
+        if (picked is null) return Reply($"No such {kind}. Type /help audio to see the choices.");
+        var updated = Copy(current);
+        if (kind == "source") updated.Audio.Source = picked.Id;
+        else if (kind == "mic") updated.Audio.Microphone = picked.Id;
+        else updated.Audio.Language = picked.Id;
+        return new LocalCommandResult(true, $"Audio {kind} saved: {picked.Name}. Restart audio if it is running.", updated);
+    }
+
+    private static string ChoiceName(IReadOnlyList<AudioChoice> choices, string id) =>
+        choices.FirstOrDefault(x => x.Id == id)?.Name ?? id;
+
+    private static string Numbered(IReadOnlyList<AudioChoice> choices) =>
+        string.Join(" · ", choices.Select((x, index) => $"{index + 1} {x.Name}"));
 
     private static AppSettingsData Copy(AppSettingsData current) =>
         JsonSerializer.Deserialize<AppSettingsData>(JsonSerializer.Serialize(current))!;

@@ -22,3 +22,21 @@ public readonly struct ShortcutDispatch
         ScrollDelta = delta
     };
 }
+
+public enum ShortcutDispatchKind
+{
+    None,
+    Suppress,
+    PassThrough,
+    ToggleTranscript,
+    ToggleAudio,
+    OpenTyping,
+    ToggleVisibility,
+    OpenSettings,
+    QuitApplication,
+    SendMessage,
+    CaptureScreenshot,
+    DeleteScreenshot,
+    MoveWindow,
+    ScrollMessages
+}
