@@ -73,7 +73,7 @@ internal static class AltTabTypingGuard
     public static bool IsAltGr(Func<int, bool> keyDown) =>
         (keyDown(0x11) || keyDown(0xA2) || keyDown(0xA3)) && (keyDown(0xA5) || keyDown(0x12));
 
-    static bool IsOverlayChord(Func<int, bool> keyDown) =>
+    internal static bool IsOverlayChord(Func<int, bool> keyDown) =>
         (keyDown(0x11) || keyDown(0xA2) || keyDown(0xA3))
         && (keyDown(0x12) || keyDown(0xA4) || keyDown(0xA5))
         && (keyDown(0x10) || keyDown(0xA0) || keyDown(0xA1));
