@@ -24,7 +24,10 @@ public class AppUpdatesTests
     [Fact]
     public async Task CheckAsyncReadsTheServedManifest()
     {
-        var manifest = new Uri(TestEnvironment.UseStandIn() + "/releases/windows-x64/latest.json");
+        Environment.SetEnvironmentVariable("CALVEVEL_SERVICE_URL", null);
+        Assert.Equal(AppUpdates.ManifestUrl, AppUpdates.CheckUrl);
+        TestEnvironment.UseStandIn();
+        var manifest = AppUpdates.CheckUrl;
         Assert.Equal("1.1.0", (await AppUpdates.CheckAsync(manifest, AppUpdates.CurrentVersion))!.Version);
         Assert.Null(await AppUpdates.CheckAsync(manifest, "1.1.0"));
     }

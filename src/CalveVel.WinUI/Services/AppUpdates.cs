@@ -10,6 +10,12 @@ public static class AppUpdates
 {
     public static readonly Uri ManifestUrl = new("https://updates.example/releases/windows-x64/latest.json");
 
+    /// <summary>The manifest /help update reads: ManifestUrl, or its path on CALVEVEL_SERVICE_URL when that is set.</summary>
+    public static Uri CheckUrl =>
+        Environment.GetEnvironmentVariable("CALVEVEL_SERVICE_URL") is { Length: > 0 }
+            ? new Uri(DeepSeekClient.ServiceUrl, ManifestUrl.AbsolutePath.TrimStart('/'))
+            : ManifestUrl;
+
     private static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false })
     {
         Timeout = TimeSpan.FromSeconds(8),
