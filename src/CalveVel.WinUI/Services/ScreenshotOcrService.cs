@@ -21,7 +21,7 @@ public static class ScreenshotOcrService
             using var ms = new MemoryStream(pngBytes);
             using var stream = ms.AsRandomAccessStream();
             var decoder = await BitmapDecoder.CreateAsync(stream);
-            var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+            using var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
             var result = await engine.RecognizeAsync(bitmap);
             var text = result?.Text?.Trim();
             if (string.IsNullOrEmpty(text))

@@ -136,7 +136,7 @@ internal sealed class CallAudioSession : IDisposable
             var through = sending?.Session == session ? Math.Max(sentThrough, sending.ThroughId) : sentThrough;
             var pending = segments.Where(x => x.Id > through).ToArray();
             var sent = fullHistory ? Format(segments.Where(x => x.Id <= sentThrough)) : "";
-            return (sent, Format(fullHistory ? pending : pending.Take(60)), Math.Max(0, pending.Length - 60));
+            return (sent, Format(fullHistory ? pending : pending.Take(60)), fullHistory ? 0 : Math.Max(0, pending.Length - 60));
         }
         static string Format(IEnumerable<TranscriptSegment> items) => string.Join("\n\n", items.OrderBy(x => x.Start).ThenBy(x => x.Id).Select(x => $"{x.Source}  {x.Text}"));
     }
