@@ -40,7 +40,7 @@ namespace CalveVel.WinUI.CalveVel_WinUI_XamlTypeInfo
 
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime
 {
-    /// <summary>Called by the module initializer in Windows.Foundation.UndockedRegFreeWinRTCS.cs.</summary>
+    /// <summary>Called by the module initializer in UndockedRegFreeWinRT-AutoInitializer.cs.</summary>
     internal static class NativeMethods
     {
         [DllImport("Microsoft.WindowsAppRuntime.dll", ExactSpelling = true)]
