@@ -1,3 +1,5 @@
+using CalveVel.WinUI.Models;
+
 namespace CalveVel.WinUI.Services;
 
 /// <summary>
@@ -66,15 +68,16 @@ internal static class AltTabTypingGuard
     /// <summary>Any Alt key held, except as part of the Ctrl+Alt+Shift overlay chord.</summary>
     public static bool IsMenuAlt(Func<int, bool> keyDown)
     {
-        var anyAlt = keyDown(0x12) || keyDown(0xA4) || keyDown(0xA5);
+        var anyAlt = keyDown((int)VirtualKeyCode.Menu) || keyDown((int)VirtualKeyCode.LeftMenu) || keyDown((int)VirtualKeyCode.RightMenu);
         return anyAlt && !IsOverlayChord(keyDown);
     }
 
     public static bool IsAltGr(Func<int, bool> keyDown) =>
-        (keyDown(0x11) || keyDown(0xA2) || keyDown(0xA3)) && (keyDown(0xA5) || keyDown(0x12));
+        (keyDown((int)VirtualKeyCode.Control) || keyDown((int)VirtualKeyCode.LeftControl) || keyDown((int)VirtualKeyCode.RightControl))
+        && (keyDown((int)VirtualKeyCode.RightMenu) || keyDown((int)VirtualKeyCode.Menu));
 
     internal static bool IsOverlayChord(Func<int, bool> keyDown) =>
-        (keyDown(0x11) || keyDown(0xA2) || keyDown(0xA3))
-        && (keyDown(0x12) || keyDown(0xA4) || keyDown(0xA5))
-        && (keyDown(0x10) || keyDown(0xA0) || keyDown(0xA1));
+        (keyDown((int)VirtualKeyCode.Control) || keyDown((int)VirtualKeyCode.LeftControl) || keyDown((int)VirtualKeyCode.RightControl))
+        && (keyDown((int)VirtualKeyCode.Menu) || keyDown((int)VirtualKeyCode.LeftMenu) || keyDown((int)VirtualKeyCode.RightMenu))
+        && (keyDown((int)VirtualKeyCode.Shift) || keyDown((int)VirtualKeyCode.LeftShift) || keyDown((int)VirtualKeyCode.RightShift));
 }

@@ -116,7 +116,7 @@ public sealed class OverlayKeyboardShortcuts : IDisposable
     private bool ProcessKeyDown(int vk, int scanCode)
     {
         // Esc fecha transcription/chat quando visível (antes de typing mode).
-        if (vk == 0x1B && IsTranscriptVisible?.Invoke() == true)
+        if (vk == (int)VirtualKeyCode.Escape && IsTranscriptVisible?.Invoke() == true)
         {
             _dispatcher.BeginInvoke(() => CloseTranscript?.Invoke());
             return true;

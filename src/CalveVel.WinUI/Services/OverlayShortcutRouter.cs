@@ -228,17 +228,17 @@ public sealed class OverlayShortcutRouter
 
     private static bool AreRequiredModifiersDownAsync(ModifierSettings modifiers, Func<int, bool> isKeyDownAsync)
     {
-        if (modifiers.Control && !isKeyDownAsync(VkControl) && !isKeyDownAsync(0xA2) && !isKeyDownAsync(0xA3))
+        if (modifiers.Control && !isKeyDownAsync(VkControl) && !isKeyDownAsync((int)VirtualKeyCode.LeftControl) && !isKeyDownAsync((int)VirtualKeyCode.RightControl))
         {
             return false;
         }
 
-        if (modifiers.Alt && !isKeyDownAsync(VkMenu) && !isKeyDownAsync(0xA4) && !isKeyDownAsync(0xA5))
+        if (modifiers.Alt && !isKeyDownAsync(VkMenu) && !isKeyDownAsync((int)VirtualKeyCode.LeftMenu) && !isKeyDownAsync((int)VirtualKeyCode.RightMenu))
         {
             return false;
         }
 
-        if (modifiers.Shift && !isKeyDownAsync(VkShift) && !isKeyDownAsync(0xA0) && !isKeyDownAsync(0xA1))
+        if (modifiers.Shift && !isKeyDownAsync(VkShift) && !isKeyDownAsync((int)VirtualKeyCode.LeftShift) && !isKeyDownAsync((int)VirtualKeyCode.RightShift))
         {
             return false;
         }

@@ -54,7 +54,7 @@ public sealed class SettingsStore
             Current.Hotkeys.Focus.VirtualKey is (int)VirtualKeyCode.Semicolon or (int)VirtualKeyCode.Period or (int)VirtualKeyCode.Backtick)
         {
             Current.Hotkeys.Focus.CharacterKey = "I";
-            Current.Hotkeys.Focus.VirtualKey = 0x49;
+            Current.Hotkeys.Focus.VirtualKey = (int)VirtualKeyCode.I;
             changed = true;
             DebugLog.Write("App", "Focus hotkey migrated to I (same modifiers as other shortcuts).");
         }

@@ -69,8 +69,9 @@ public static class TypingKeystrokeParser
     private static string? Translate(int vk, int scanCode, Func<int, bool> keyDown)
     {
         var state = new byte[256];
-        foreach (var key in new[] { 0x10, 0x11, 0x12, 0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5 })
-            if (keyDown(key)) state[key] = 0x80;
+        foreach (var key in new[] { VirtualKeyCode.Shift, VirtualKeyCode.Control, VirtualKeyCode.Menu, VirtualKeyCode.LeftShift, VirtualKeyCode.RightShift,
+                     VirtualKeyCode.LeftControl, VirtualKeyCode.RightControl, VirtualKeyCode.LeftMenu, VirtualKeyCode.RightMenu })
+            if (keyDown((int)key)) state[(int)key] = 0x80;
         if ((GetKeyState((int)VirtualKeyCode.CapsLock) & 1) != 0) state[(int)VirtualKeyCode.CapsLock] = 1;
 
         var layout = GetKeyboardLayout(GetWindowThreadProcessId(GetForegroundWindow(), out _));
